@@ -168,7 +168,7 @@ public sealed class Db : IDisposable
     T Tx<T>(Func<T> action)
     {
         var result = default(T);
-        Tx(() => result = action());
+        Tx(() => { result = action(); });
         return result;
     }
 
@@ -185,7 +185,7 @@ public sealed class Db : IDisposable
     T Write<T>(Func<T> action)
     {
         var result = default(T);
-        Write(() => result = action());
+        Write(() => { result = action(); });
         return result;
     }
 
@@ -973,7 +973,7 @@ VALUES ($doc, $pos, $item, $name, $desc, $hsn, $unit, $qty, $price, $dk, $disc, 
     // ----------------------------------------------------------------- reports
 
     /// <summary>The reports in the order the sidebar lists them.</summary>
-    public static readonly (string Key, string Name)[] ReportList =
+    public static readonly (string Query, string Title)[] ReportList =
     {
         ("sales", "Sales register"), ("salesrate", "Sales register by rate"), ("hsn", "HSN / SAC summary"),
         ("rate", "Tax rate summary"), ("notes", "Credit and debit note register"), ("numbers", "Document number summary"), ("month", "Sales by month"),
@@ -1360,7 +1360,7 @@ FROM doc WHERE business_id=$b AND type IN ('invoice', 'bos', 'credit', 'debit') 
             Run("UPDATE threshold SET value=$v, effective_from=$f, note=$n WHERE id=$i", ("$v", t.Value.Trim()), ("$f", t.From), ("$n", t.Note), ("$i", t.Id));
     });
 
-    public List<(string Code, string Name)> Units()
+    public List<(string Symbol, string Name)> Units()
     {
         lock (_gate) return Query("SELECT code, name FROM unit ORDER BY code", r => (S(r, 0), S(r, 1)));
     }
@@ -1439,10 +1439,10 @@ FROM doc WHERE business_id=$b AND type IN ('invoice', 'bos', 'credit', 'debit') 
         return c;
     }
 
-    public List<Customer> Customers(long business, string search = null, bool archived = false)
+    public List<Customer> Customers(long business, string search = null, bool showArchived = false)
     {
         lock (_gate) return Query("SELECT id, business_id, data FROM customer WHERE business_id=$b AND ($a OR archived=0) AND ($q='' OR name LIKE $like OR gstin LIKE $like) ORDER BY name COLLATE NOCASE",
-            ReadCustomer, ("$b", business), ("$a", archived), ("$q", search ?? ""), ("$like", $"%{(search ?? "").Replace("%", "")}%"));
+            ReadCustomer, ("$b", business), ("$a", showArchived), ("$q", search ?? ""), ("$like", $"%{(search ?? "").Replace("%", "")}%"));
     }
 
     public Customer GetCustomer(long id)
@@ -1489,10 +1489,10 @@ FROM doc WHERE business_id=$b AND type IN ('invoice', 'bos', 'credit', 'debit') 
         return i;
     }
 
-    public List<Item> Items(long business, string search = null, bool archived = false)
+    public List<Item> Items(long business, string search = null, bool showArchived = false)
     {
         lock (_gate) return Query("SELECT id, business_id, data FROM item WHERE business_id=$b AND ($a OR archived=0) AND ($q='' OR name LIKE $like OR hsn LIKE $like) ORDER BY name COLLATE NOCASE",
-            ReadItem, ("$b", business), ("$a", archived), ("$q", search ?? ""), ("$like", $"%{(search ?? "").Replace("%", "")}%"));
+            ReadItem, ("$b", business), ("$a", showArchived), ("$q", search ?? ""), ("$like", $"%{(search ?? "").Replace("%", "")}%"));
     }
 
     public Item GetItem(long id)
@@ -1614,4 +1614,4 @@ ON CONFLICT(business_id, type, fy) DO UPDATE SET next=excluded.next",
 }
 
 /// <summary>One line of the audit trail.</summary>
-public record AuditEntry(long At, string Who, string Action, string Detail, string Number);
+public record AuditEntry(long At, string Who, string Action, string Detail, string DocNumber);

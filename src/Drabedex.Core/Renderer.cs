@@ -149,7 +149,7 @@ public sealed class Renderer
     }
 
     /// <summary>Lays the document out onto whatever sink it is given, so the same layout code prints and draws.</summary>
-    public static int DrawDocument(IPageSink sink, Doc d, Business now, Db db, PrintOptions options, string copy, int pages)
+    public static int DrawDocument(IPageSink sink, Doc d, Business now, Db db, PrintOptions options, string copy, int pages = 0)
         => new Renderer(sink, options.Paper, false, options.Template, options.Accent).Document(d, now, db, options, copy, pages);
 
     static PdfDocument NewPdf(string title, string author) => new()

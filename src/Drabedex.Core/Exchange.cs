@@ -131,6 +131,35 @@ public static class Exchange
         wb.SaveAs(file);
     }
 
+    /* ----------------------------------------------------------------- Email */
+
+    /// <summary>Hands a new message to the PC's mail program, with the PDF attached and the customer as its recipient, for
+    /// the person to look over and send. True when the mail program took it; false when there is none.</summary>
+    public static bool OpenInEmail(nint hwnd, string file, string to, string subject, string body)
+    {
+        const int MapiLogonUi = 0x1, MapiDialog = 0x8, MapiTo = 1;
+        var attach = new MapiFileDesc { position = -1, path = file, name = Path.GetFileName(file) };
+        var recip = new MapiRecipDesc { recipClass = MapiTo, name = to, address = "SMTP:" + to };
+        nint files = Marshal.AllocHGlobal(Marshal.SizeOf<MapiFileDesc>()), recips = Marshal.AllocHGlobal(Marshal.SizeOf<MapiRecipDesc>());
+        try
+        {
+            Marshal.StructureToPtr(attach, files, false);
+            Marshal.StructureToPtr(recip, recips, false);
+            var message = new MapiMessage { subject = subject, noteText = body, fileCount = 1, files = files,
+                recipCount = to.Trim().Length > 0 ? 1 : 0, recips = recips };
+            return MAPISendMail(0, hwnd, message, MapiLogonUi | MapiDialog, 0) == 0;
+        }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+        {
+            return false;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<MapiFileDesc>(files); Marshal.FreeHGlobal(files);
+            Marshal.DestroyStructure<MapiRecipDesc>(recips); Marshal.FreeHGlobal(recips);
+        }
+    }
+
     /* ----------------------------------------------------------------- PDF out */
 
     /// <summary>A safe file name out of whatever the text happens to be.</summary>
