@@ -1,0 +1,30 @@
+using Drabedex.Core;
+using Mint.Client;
+
+namespace Drabedex.Tests;
+
+public sealed class LicenceTests : Book
+{
+    [Fact]
+    public void TrialThenReadOnlyAndTheServerRefuses()
+    {
+        Assert.Equal(LicenceState.Trial, Licensing.Status.State);
+        Assert.True(Licensing.Full && !Licensing.ReadOnly);
+
+        var tried = Licensing.Client.ActivateAsync("ABCD-EFGH-IJKL").Result;
+        Assert.False(tried.Success);
+        Assert.Equal(LicenceState.Trial, tried.Status.State);
+        Assert.Equal(CheckOutcome.Unreachable, Licensing.Client.RefreshAsync(true).Result.Outcome);
+        Assert.False(Licensing.Client.DeactivateAsync().Result);
+        Assert.ThrowsAsync<MintUnreachableException>(Licensing.Client.CheckForUpdateAsync).Wait();
+
+        var inv = Draft(Buyer());
+        Now = Now.AddDays(Licensing.TrialDays);
+        Licensing.Reload();
+        Assert.Equal(LicenceState.ReadOnly, Licensing.Status.State);
+        Assert.True(Licensing.ReadOnly && !Licensing.Full);
+        Assert.Throws<ReadOnlyException>(() => Data.Finalise(inv.Id));
+        Assert.Equal(0, Data.PrepareRecurring(B.Id));
+        Assert.Equal(inv.Id, Data.ListDocs(B.Id, new DocFilter()).Single().Id);
+    }
+}
