@@ -162,17 +162,18 @@ public static class Kit
     // -- Text --------------------------------------------------------------
 
     public static TextBlock T(string text, double size = 13, Brush? fg = null,
-        bool bold = false, bool wrap = false) => new()
+        bool bold = false, bool wrap = false, bool italic = false, bool log = false) => new()
         {
             Text = text,
             FontSize = size,
             Foreground = fg ?? Fg,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+            FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
 
             // Rows stay one line and say so with an ellipsis rather than
             // stretching a card to fit whatever a device's name ran to.
-            TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
-            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap
+            TextTrimming = wrap || log ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+            TextWrapping = wrap || log ? TextWrapping.Wrap : TextWrapping.NoWrap
         };
 
     public static TextBlock Caption(string text) => new()
@@ -308,7 +309,7 @@ public static class Kit
         Style = (Style)Application.Current.FindResource("Ghost")
     };
 
-    public static TextBox Input(double width, string tip = "")
+    public static TextBox Input(double width = 0, string tip = "")
     {
         var box = new TextBox
         {

@@ -103,7 +103,7 @@ public sealed class ReportsPage : BookPage
         }
 
         var list = new DataList(rep.Cols.Select(c => (c.Name, c.Width,
-            right: c.Kind is ColKind.Money or ColKind.Num)).ToArray());
+            right: c.Kind is ColKind.Money or ColKind.Number)).ToArray());
         var data = rep.Rows.Take(500).Select((r, n) =>
             ((object)n, r.Select((v, i) => Report.Cell(v, rep.Cols[i].Kind)).ToArray())).ToList();
         if (rep.Totals != null) data.Add((-1, rep.Totals.Select((v, i) => Report.Cell(v, rep.Cols[i].Kind)).ToArray()));

@@ -63,7 +63,7 @@ public sealed class DocWindow : Window
     {
         _d = doc;
         _b = _db.GetBusiness(doc.BusinessId)!;
-        _states = _db.States(includeNonGst: false);
+        _states = _db.States(all: false);
 
         Owner = owner;
         Title = $"Drabedex - {DocTypes.Name(doc.Type)}";
@@ -84,7 +84,7 @@ public sealed class DocWindow : Window
         bool tax = _d.ChargeTax;
         var states = _states.Select(s => $"{s.Name} ({s.Code})").ToArray();
 
-        _customer = new SuggestBox(q => _db.Customers(_b.Id, q, retail: false)
+        _customer = new SuggestBox(q => _db.Customers(_b.Id, q, showArchived: false)
             .Select(c => (Tag: (object)c, Text: c.Name, Sub: c.Gstin.Length > 0 ? c.Gstin : _db.StateName(c.StateCode))));
         _customer.Chosen += tag =>
         {
@@ -293,7 +293,7 @@ public sealed class DocWindow : Window
         var r = new LineRow { Line = line, Row = LineGrid() };
         r.Row.Margin = new Thickness(0, 0, 0, 6);
 
-        r.Item = new SuggestBox(q => _db.Items(_b.Id, q, goods: false)
+        r.Item = new SuggestBox(q => _db.Items(_b.Id, q, showArchived: false)
             .Select(i => (Tag: (object)i, Text: i.Name,
                 Sub: Money.Format(i.Price) + "   " + (i.Kind == TaxKind.Taxable ? Money.Plain(i.Rate) + "%" : Db.KindName(i.Kind))))) { Text = line.Name };
         r.Details = new TextBox { Text = line.Description, FontSize = 11.5, Margin = new Thickness(0, 3, 0, 0),
@@ -392,7 +392,7 @@ public sealed class DocWindow : Window
         bool pct = text.EndsWith('%');
         decimal? n = Money.Parse(text.TrimEnd('%'));
         if (n is null or < 0 || (pct && n > 100)) return (DiscKind.None, 0, false);
-        return (pct ? DiscKind.Percent : DiscKind.Fixed, n.Value, true);
+        return (pct ? DiscKind.Percent : DiscKind.Amount, n.Value, true);
     }
 
     // Taking the screen apart

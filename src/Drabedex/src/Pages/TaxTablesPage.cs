@@ -45,7 +45,7 @@ public sealed class TaxTablesPage : PageBase
         thresholdList.Activated += id => EditThreshold(thresholds.First(x => x.Id == (long)id));
 
         /* state codes */
-        var states = Data.States(activeOnly: true);
+        var states = Data.States(all: true);
         var stateList = new DataList(("Code", 0.4, false), ("State or union territory", 3.0, false), ("Its half of the tax", 1.0, false), ("", 1.4, false));
         stateList.SetRows(states.OrderBy(s => s.Code).Select(s => ((object)s.Code, new[] { s.Code, s.Name, s.UnionTerritory ? "UTGST" : "SGST", s.Selectable ? "" : "Only for old GSTINs" })));
         stateList.MaxHeight = 320;
