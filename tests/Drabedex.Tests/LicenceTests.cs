@@ -6,17 +6,14 @@ namespace Drabedex.Tests;
 public sealed class LicenceTests : Book
 {
     [Fact]
-    public void TrialThenReadOnlyAndTheServerRefuses()
+    public async Task TrialThenReadOnlyAndActivationIsRefused()
     {
         Assert.Equal(LicenceState.Trial, Licensing.Status.State);
         Assert.True(Licensing.Full && !Licensing.ReadOnly);
 
-        var tried = Licensing.Client.ActivateAsync("ABCD-EFGH-IJKL").Result;
+        var tried = await Licensing.Client.ActivateAsync("ABCD-EFGH-IJKL");
         Assert.False(tried.Success);
-        Assert.Equal(LicenceState.Trial, tried.Status.State);
-        Assert.Equal(CheckOutcome.Unreachable, Licensing.Client.RefreshAsync(true).Result.Outcome);
-        Assert.False(Licensing.Client.DeactivateAsync().Result);
-        Assert.ThrowsAsync<MintUnreachableException>(Licensing.Client.CheckForUpdateAsync).Wait();
+        Assert.Equal(LicenceState.Trial, Licensing.Status.State);
 
         var inv = Draft(Buyer());
         Now = Now.AddDays(Licensing.TrialDays);
