@@ -3,6 +3,8 @@
 // time the status is asked for in a data folder, recorded there, counted on the clock it is given), and every
 // call that would need the server answers as the server would when it refuses. No key, file, setting or date
 // makes it answer Licensed.
+using System.Globalization;
+
 namespace Mint.Client;
 
 public enum LicenceState { NotActivated, Trial, Licensed, ReadOnly }
@@ -42,38 +44,50 @@ public sealed class MintUnreachableException() : Exception("The licence server c
 
 public sealed class MintClient(string folder, int trialDays, Func<DateTime> now)
 {
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
     public string Folder => folder;
 
     string TrialFile => Path.Combine(folder, "mint-trial.txt");
 
-    DateTime? _started;
+    // When the trial started, and the latest time seen since, so that turning the PC's clock back does not extend it.
+    DateTime? _started, _seen;
 
     /// <summary>Forgets what was read from the folder, so the next status reads it again.</summary>
-    public void Reload() => _started = null;
+    public void Reload() => _started = _seen = null;
 
     /// <summary>The status now: the trial, recorded the first time it is asked for, and then read-only.</summary>
     public LicenceStatus Status
     {
         get
         {
-            _started ??= ReadOrStartTrial();
-            var ends = _started.Value.AddDays(trialDays);
+            if (_started is null) Read();
             var today = now();
-            return today < ends
+            if (today > _seen) { _seen = today; Write(); }
+            var ends = _started!.Value.AddDays(trialDays);
+            return _seen < ends
                 ? new LicenceStatus { State = LicenceState.Trial, Message = $"The trial ends on {ends:d MMM yyyy}." }
                 : new LicenceStatus { State = LicenceState.ReadOnly, Message = $"The trial ended on {ends:d MMM yyyy} and there is no licence." };
         }
     }
 
-    DateTime ReadOrStartTrial()
+    void Read()
     {
-        if (File.Exists(TrialFile) && DateTime.TryParse(File.ReadAllText(TrialFile).Trim(), System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.RoundtripKind, out var started))
-            return started;
-        var start = now();
+        var lines = File.Exists(TrialFile) ? File.ReadAllLines(TrialFile) : [];
+        if (lines.Length == 2 && DateTime.TryParse(lines[0], Inv, DateTimeStyles.RoundtripKind, out var started)
+            && DateTime.TryParse(lines[1], Inv, DateTimeStyles.RoundtripKind, out var seen))
+            (_started, _seen) = (started, seen);
+        else
+        {
+            _started = _seen = now();
+            Write();
+        }
+    }
+
+    void Write()
+    {
         Directory.CreateDirectory(folder);
-        File.WriteAllText(TrialFile, start.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
-        return start;
+        File.WriteAllLines(TrialFile, [_started!.Value.ToString("o", Inv), _seen!.Value.ToString("o", Inv)]);
     }
 
     public Task<ActivationResult> ActivateAsync(string key) =>

@@ -20,6 +20,9 @@ public sealed class LicenceTests : Book
         Licensing.Reload();
         Assert.Equal(LicenceState.ReadOnly, Licensing.Status.State);
         Assert.True(Licensing.ReadOnly && !Licensing.Full);
+        Now = Now.AddDays(-Licensing.TrialDays);
+        Licensing.Reload();
+        Assert.True(Licensing.ReadOnly);
         Assert.Throws<ReadOnlyException>(() => Data.Finalise(inv.Id));
         Assert.Equal(0, Data.PrepareRecurring(B.Id));
         Assert.Equal(inv.Id, Data.ListDocs(B.Id, new DocFilter()).Single().Id);
