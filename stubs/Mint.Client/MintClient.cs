@@ -79,7 +79,8 @@ public sealed class MintClient(string folder, int trialDays, Func<DateTime> now)
             (_started, _seen) = (started, seen);
         else
         {
-            _started = _seen = now();
+            // A record that cannot be read counts as a trial long over, not as a new one.
+            _started = _seen = File.Exists(TrialFile) ? DateTime.MinValue : now();
             Write();
         }
     }
