@@ -97,5 +97,8 @@ public sealed class DataTests : Book
         var folder = Path.Combine(Dir, "pdfs");
         Assert.Equal(1, Exchange.ExportAllPdfs(Data, B.Id, folder));
         Assert.True(File.Exists(Path.Combine(folder, "2026-27", "Invoice", "Tax Invoice INV-26-27-0001 - Mehta Stores.pdf")));
+
+        // No mail program takes it on a machine without MAPI, and the caller then shows the file instead.
+        Assert.False(Exchange.OpenInEmail(0, Path.Combine(folder, "2026-27", "Invoice", "Tax Invoice INV-26-27-0001 - Mehta Stores.pdf"), "buyer@example.com", "Invoice", "Attached"));
     }
 }

@@ -176,4 +176,21 @@ public sealed class DocumentTests : Book
         var bos = Data.NewDoc(Session.Business, DocTypes.Invoice);
         Assert.False(bos.ChargeTax);
     }
+
+    [Fact]
+    public void TaxTablesAreDatedData()
+    {
+        Data.SaveThreshold(new Threshold(0, Seed.B2cDetailsValue, "25000", new DateOnly(2026, 8, 1), "Lowered"));
+        Assert.Equal((50000m, 25000m), (Data.ThresholdOn(Seed.B2cDetailsValue, new DateOnly(2026, 7, 31), 0), Data.ThresholdOn(Seed.B2cDetailsValue, new DateOnly(2026, 8, 1), 0)));
+        Assert.Throws<RuleException>(() => Data.SaveThreshold(new Threshold(0, Seed.B2cDetailsValue, "a lot", Clock.Today, "")));
+
+        Data.SaveRate(new TaxRate(0, 7m, new DateOnly(2026, 8, 1), null, "New slab"));
+        Assert.Equal((false, true), (Data.RatesOn(new DateOnly(2026, 7, 31)).Contains(7m), Data.RatesOn(new DateOnly(2026, 8, 1)).Contains(7m)));
+        Assert.Throws<RuleException>(() => Data.SaveRate(new TaxRate(0, 101m, Clock.Today, null, "")));
+        Assert.Throws<RuleException>(() => Data.SaveRate(new TaxRate(0, 5m, Clock.Today, Clock.Today.AddDays(-1), "")));
+
+        Assert.Throws<RuleException>(() => Data.SaveState(new StateCode("7", "Delhi", false, true, Clock.Today)));
+        Assert.Equal(Data.States().Count + 1, Data.States(all: true).Count);
+        Assert.Equal("Daman and Diu (before the 2020 merger)", Data.StateName("25"));
+    }
 }
