@@ -51,7 +51,9 @@ public sealed class MintClient(string folder, int trialDays, Func<DateTime> now)
     string TrialFile => Path.Combine(folder, "mint-trial.txt");
 
     // When the trial started, and the latest time seen since, so that turning the PC's clock back does not extend it.
+    // Seen is written down at most once an hour: the status is asked for by every control that writes.
     DateTime? _started, _seen;
+    DateTime _written;
 
     /// <summary>Forgets what was read from the folder, so the next status reads it again.</summary>
     public void Reload() => _started = _seen = null;
@@ -63,7 +65,11 @@ public sealed class MintClient(string folder, int trialDays, Func<DateTime> now)
         {
             if (_started is null) Read();
             var today = now();
-            if (today > _seen) { _seen = today; Write(); }
+            if (today > _seen)
+            {
+                _seen = today;
+                if (today - _written >= TimeSpan.FromHours(1)) Write();
+            }
             var ends = _started!.Value.AddDays(trialDays);
             return _seen < ends
                 ? new LicenceStatus { State = LicenceState.Trial, Message = $"The trial ends on {ends:d MMM yyyy}." }
@@ -76,7 +82,7 @@ public sealed class MintClient(string folder, int trialDays, Func<DateTime> now)
         var lines = File.Exists(TrialFile) ? File.ReadAllLines(TrialFile) : [];
         if (lines.Length == 2 && DateTime.TryParse(lines[0], Inv, DateTimeStyles.RoundtripKind, out var started)
             && DateTime.TryParse(lines[1], Inv, DateTimeStyles.RoundtripKind, out var seen))
-            (_started, _seen) = (started, seen);
+            (_started, _seen, _written) = (started, seen, seen);
         else
         {
             // A record that cannot be read counts as a trial long over, not as a new one.
@@ -89,6 +95,7 @@ public sealed class MintClient(string folder, int trialDays, Func<DateTime> now)
     {
         Directory.CreateDirectory(folder);
         File.WriteAllLines(TrialFile, [_started!.Value.ToString("o", Inv), _seen!.Value.ToString("o", Inv)]);
+        _written = _seen.Value;
     }
 
     public Task<ActivationResult> ActivateAsync(string key) =>
