@@ -850,6 +850,7 @@ VALUES ($doc, $pos, $item, $name, $desc, $hsn, $unit, $qty, $price, $dk, $disc, 
             d.RefDocId = source.Id;
             d.X.RefNumber = source.Number;
             d.X.RefDate = Iso(source.Date);
+            if (source.Type is "credit" or "debit") (d.RefDocId, d.X.RefNumber, d.X.RefDate) = (source.RefDocId, source.X.RefNumber, source.X.RefDate);
             d.X.Reason = "";
             d.X.Shipping = 0;
         }

@@ -61,6 +61,13 @@ public sealed class DocumentTests : Book
         Assert.Equal("CN/26-27/0001", Data.Finalise(note.Id));
         var row = Data.RowOf(inv);
         Assert.Equal((1180m, 1180m), (row.Credited, row.Balance));
+
+        var again = Data.CopyAs(note.Id, DocTypes.Credit);
+        again.X.Reason = "Return of the other lamp";
+        Data.SaveDraft(again);
+        Data.Finalise(again.Id);
+        Assert.Equal(("INV/26-27/0001", inv), (Data.GetDoc(again.Id)!.X.RefNumber, Data.GetDoc(again.Id)!.RefDocId));
+        Assert.Equal(0m, Data.RowOf(inv).Balance);
         Assert.Throws<RuleException>(() => Data.Cancel(inv, "Wrong customer"));
     }
 
