@@ -406,14 +406,20 @@ END;");
             _c.Dispose();
             SqliteConnection.ClearAllPools();
 
-            foreach (var sidecar in new[] { _file + "-wal", _file + "-shm" })
-                if (System.IO.File.Exists(sidecar)) System.IO.File.Delete(sidecar);
+            try
+            {
+                foreach (var sidecar in new[] { _file + "-wal", _file + "-shm" })
+                    if (System.IO.File.Exists(sidecar)) System.IO.File.Delete(sidecar);
 
-            var tmp = _file + ".restoring";
-            System.IO.File.Copy(backup, tmp, overwrite: true);
-            System.IO.File.Move(tmp, _file, overwrite: true);
-
-            Open();
+                var tmp = _file + ".restoring";
+                System.IO.File.Copy(backup, tmp, overwrite: true);
+                System.IO.File.Move(tmp, _file, overwrite: true);
+            }
+            finally
+            {
+                // Opened again even when the copy could not be put in place: the store is then as it was.
+                Open();
+            }
             Integrity = Check(full: false);
             Migrate(existed: true);
             Session.BusinessId = long.TryParse(GetState("business"), out var b) ? b : 0;
@@ -963,7 +969,10 @@ VALUES ($doc, $pos, $item, $name, $desc, $hsn, $unit, $qty, $price, $dk, $disc, 
                 draft.Date = x.NextDate;
                 draft.RecurringId = x.Id;
                 if (source.DueDate is { } due) draft.DueDate = draft.Date.AddDays(Math.Max(0, due.DayNumber - source.Date.DayNumber));
+                // A month-end cut short of the source's day (the 31st in February) goes back to that day where the month has it.
+                bool cut = x.Every != "weekly" && x.NextDate.Day < source.Date.Day && x.NextDate.AddDays(1).Day == 1;
                 x.NextDate = Step(x.NextDate, x.Every);
+                if (cut) x.NextDate = new DateOnly(x.NextDate.Year, x.NextDate.Month, Math.Min(source.Date.Day, DateTime.DaysInMonth(x.NextDate.Year, x.NextDate.Month)));
                 Write(() => { SaveDraft(draft); Run("UPDATE recurring SET next_date=$n WHERE id=$i", ("$n", x.NextDate), ("$i", x.Id)); });
                 made++;
             }

@@ -425,7 +425,24 @@ public sealed class Renderer
         double bw = 205 * _s, bx = Right - bw;
         double rowH2 = 13 * _s;
         double block = totals.Count * rowH2 + 8 * _s;
-        Need(Math.Max(block, 70 * _s));
+
+        // The amount in words, bank details and UPI QR stand beside the totals, and are often the taller of the two.
+        double wordsW = Width - bw - 14 * _s;
+        double qrSize = options.UpiQr && seller.UpiId.Length > 0 && d.Payable > 0 ? 62 * _s : 0;
+        var bankLines = new[]
+        {
+            seller.BankName, seller.BankAccount.Length > 0 ? "A/c " + seller.BankAccount : "",
+            seller.BankIfsc.Length > 0 ? "IFSC " + seller.BankIfsc : "", seller.BankBranch,
+            seller.UpiId.Length > 0 ? "UPI " + seller.UpiId : ""
+        }.Where(p => p.Length > 0).ToList();
+        bool bank = d.Type is "invoice" or "bos" or "debit" or "proforma" && (seller.BankAccount.Length > 0 || seller.UpiId.Length > 0);
+        double words = 13 * _s + Measure(Money.InWords(d.Payable), F(8.5, true), wordsW)
+                       + (d.Inclusive ? Measure(Words.Inclusive, F(7.5), wordsW) : 0)
+                       + (d.ReverseCharge ? Measure(Words.RcmNote, F(7.5, true), wordsW) : 0)
+                       + (d.Type is "credit" or "debit" && d.X.Reason.Length > 0 ? Measure("Reason: " + d.X.Reason, F(8), wordsW) : 0)
+                       + (bank ? 4 * _s + Math.Max(10 * _s + bankLines.Sum(l => Measure(l, F(8), wordsW - (qrSize > 0 ? qrSize + 8 * _s : 0))),
+                           qrSize > 0 ? qrSize + 10 * _s : 0) : 0);
+        Need(Math.Max(Math.Max(block, words), 70 * _s));
 
         double ry2 = _y;
         foreach (var (k, v, big) in totals)
@@ -464,17 +481,11 @@ public sealed class Renderer
             if (seller.BankAccount.Length > 0 || seller.UpiId.Length > 0)
             {
                 wy += 4 * _s;
-                double qrSize = options.UpiQr && seller.UpiId.Length > 0 && d.Payable > 0 ? 62 * _s : 0;
                 double textW = Width - bw - 14 * _s - (qrSize > 0 ? qrSize + 8 * _s : 0);
                 double bankY = wy;
                 _g.DrawString("Bank details".ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, bankY, textW, 10), XStringFormats.TopLeft);
                 bankY += 10 * _s;
-                foreach (var bankLine in new[]
-                         {
-                             seller.BankName, seller.BankAccount.Length > 0 ? "A/c " + seller.BankAccount : "",
-                             seller.BankIfsc.Length > 0 ? "IFSC " + seller.BankIfsc : "", seller.BankBranch,
-                             seller.UpiId.Length > 0 ? "UPI " + seller.UpiId : ""
-                         }.Where(p => p.Length > 0))
+                foreach (var bankLine in bankLines)
                     bankY += Text(bankLine, F(8), _ink, _m, bankY, textW);
                 if (qrSize > 0)
                 {
@@ -506,7 +517,7 @@ public sealed class Renderer
         // Terms and notes on the left, signature on the right.
         double signW = 170 * _s;
         double termsW = Width - signW - 14 * _s;
-        Need(58 * _s);
+        Need(Math.Max(58 * _s, new[] { d.X.Terms, d.X.Notes }.Where(v => v.Trim().Length > 0).Sum(v => 14 * _s + Measure(v.Trim(), F(8), termsW))));
         double ty = _y;
         foreach (var (k, v) in new[] { ("Terms", d.X.Terms), ("Notes", d.X.Notes) })
         {

@@ -1,5 +1,7 @@
 using ClosedXML.Excel;
 using Drabedex.Core;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 
 namespace Drabedex.Tests;
@@ -7,6 +9,26 @@ namespace Drabedex.Tests;
 public sealed class DataTests : Book
 {
     static int Pages(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import).PageCount;
+
+    /// <summary>The lowest line of text or box drawn on any page, in pt above the page's foot, each page's footer (its first line) aside.</summary>
+    static double Lowest(byte[] pdf)
+    {
+        double low = double.MaxValue;
+        foreach (var page in PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import).Pages)
+        {
+            double y = 0;
+            bool footer = true;
+            foreach (var op in ContentReader.ReadContent(page).OfType<COperator>())
+            {
+                double N(int i) => op.Operands[i] is CInteger n ? n.Value : ((CReal)op.Operands[i]).Value;
+                if (op.OpCode.OpCodeName == OpCodeName.BT) y = 0;
+                else if (op.OpCode.OpCodeName == OpCodeName.Td) y += N(1);
+                else if (op.OpCode.OpCodeName == OpCodeName.Tj) (low, footer) = (footer ? low : Math.Min(low, y), false);
+                else if (op.OpCode.OpCodeName == OpCodeName.re) low = Math.Min(low, N(1));
+            }
+        }
+        return low;
+    }
 
     [Fact]
     public void BackupIsWrittenListedAndRestored()
@@ -83,7 +105,8 @@ public sealed class DataTests : Book
     public void InvoiceReceiptAndReportArePdfs()
     {
         var many = Enumerable.Repeat((1m, 10m, 18m), 40).ToArray();
-        var inv = Data.GetDoc(Issue(Buyer(), many));
+        var buyer = Buyer();
+        var inv = Data.GetDoc(Issue(buyer, many));
         var options = PrintOptions.For(B);
         Assert.Equal(2, Pages(Renderer.DocumentPdf(inv, B, Data, options)));
         options.Copies = PrintOptions.CopyLabels(inv.Type, service: false, 3);
@@ -100,5 +123,12 @@ public sealed class DataTests : Book
 
         // No mail program takes it on a machine without MAPI, and the caller then shows the file instead.
         Assert.False(Exchange.OpenInEmail(0, Path.Combine(folder, "2026-27", "Invoice", "Tax Invoice INV-26-27-0001 - Mehta Stores.pdf"), "buyer@example.com", "Invoice", "Attached"));
+
+        // Totals beside the UPI QR, then long terms, coming near the foot of a page go to the next one, not over the footer
+        // (whose top stands 38 pt above the foot of an A4 page).
+        var rows = Enumerable.Repeat((1m, 100m, 18m), 29).ToArray();
+        Assert.True(Lowest(Renderer.DocumentPdf(Data.GetDoc(Issue(buyer, rows)), B, Data, PrintOptions.For(B))) >= 38);
+        B.Terms = string.Join("\n", Enumerable.Repeat("Goods once sold are not taken back. Interest at 18% a year is charged on bills unpaid after the due date.", 6));
+        Assert.True(Lowest(Renderer.DocumentPdf(Data.GetDoc(Issue(buyer, rows[..18])), B, Data, PrintOptions.For(B))) >= 38);
     }
 }
