@@ -227,7 +227,7 @@ public sealed class DocWindow : Window
         _notes.Text = _d.X.Notes;
         _terms.Text = _d.X.Terms;
         _refNumber.Text = _d.X.RefNumber;
-        _refDate.Text = Ux.Show(Ux.Date(_d.X.RefDate));
+        _refDate.Text = Ux.Date(_d.X.RefDate) is { } refDate ? Ux.Show(refDate) : _d.X.RefDate;
         _reason.Text = _d.X.Reason;
         foreach (var l in _d.Entered.ToList()) AddRow(l, focus: false);
         if (_rows.Count == 0) AddRow(new DocLine(), focus: false);
@@ -425,7 +425,7 @@ public sealed class DocWindow : Window
         _d.X.ShipAddress = _ship.Text.Trim();
         if (Ux.Date(_date.Text) is { } date) { _d.Date = date; _date.Foreground = Kit.Fg; }
         else { bad.Add("The date is not a date. Type it as 12-10-2026."); _date.Foreground = Kit.Bad; }
-        if (_due.Text.Trim().Length == 0) _d.DueDate = null;
+        if (_due.Text.Trim().Length == 0) { _d.DueDate = null; _due.Foreground = Kit.Fg; }
         else if (Ux.Date(_due.Text) is { } due) { _d.DueDate = due; _due.Foreground = Kit.Fg; }
         else { bad.Add("The due date is not a date."); _due.Foreground = Kit.Bad; }
         _d.X.PosReason = _posReason.Text.Trim();

@@ -109,6 +109,7 @@ public sealed class TaxTablesPage : PageBase
             {
                 if (Money.Parse(pct.Text) is not { } p || Money.Parse(unit.Text) is not { } u) return "The cess is a number.";
                 if (Ux.Date(from.Text) is not { } d) return "Type the first day as 22-09-2025.";
+                if (to.Text.Trim().Length > 0 && Ux.Date(to.Text) is null) return "Type the last day as 31-03-2027, or leave it blank.";
                 Data.SaveCess(new CessRate(c.Id, name.Text, p, u, d, to.Text.Trim().Length == 0 ? null : Ux.Date(to.Text)));
                 return "";
             }, 680);
