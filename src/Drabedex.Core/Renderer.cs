@@ -436,11 +436,12 @@ public sealed class Renderer
             seller.UpiId.Length > 0 ? "UPI " + seller.UpiId : ""
         }.Where(p => p.Length > 0).ToList();
         bool bank = d.Type is "invoice" or "bos" or "debit" or "proforma" && (seller.BankAccount.Length > 0 || seller.UpiId.Length > 0);
+        double textW = wordsW - (qrSize > 0 ? qrSize + 8 * _s : 0);
         double words = 13 * _s + Measure(Money.InWords(d.Payable), F(8.5, true), wordsW)
                        + (d.Inclusive ? Measure(Words.Inclusive, F(7.5), wordsW) : 0)
                        + (d.ReverseCharge ? Measure(Words.RcmNote, F(7.5, true), wordsW) : 0)
                        + (d.Type is "credit" or "debit" && d.X.Reason.Length > 0 ? Measure("Reason: " + d.X.Reason, F(8), wordsW) : 0)
-                       + (bank ? 4 * _s + Math.Max(10 * _s + bankLines.Sum(l => Measure(l, F(8), wordsW - (qrSize > 0 ? qrSize + 8 * _s : 0))),
+                       + (bank ? 4 * _s + Math.Max(10 * _s + bankLines.Sum(l => Measure(l, F(8), textW)),
                            qrSize > 0 ? qrSize + 10 * _s : 0) : 0);
         Need(Math.Max(Math.Max(block, words), 70 * _s));
 
@@ -476,27 +477,23 @@ public sealed class Renderer
         if (d.Type is "credit" or "debit" && d.X.Reason.Length > 0) wy += Text("Reason: " + d.X.Reason, F(8), _ink, _m, wy, Width - bw - 14 * _s);
 
         // Bank details, with a UPI QR beside them when asked for.
-        if (d.Type is "invoice" or "bos" or "debit" or "proforma")
+        if (bank)
         {
-            if (seller.BankAccount.Length > 0 || seller.UpiId.Length > 0)
+            wy += 4 * _s;
+            double bankY = wy;
+            _g.DrawString("Bank details".ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, bankY, textW, 10), XStringFormats.TopLeft);
+            bankY += 10 * _s;
+            foreach (var bankLine in bankLines)
+                bankY += Text(bankLine, F(8), _ink, _m, bankY, textW);
+            if (qrSize > 0)
             {
-                wy += 4 * _s;
-                double textW = Width - bw - 14 * _s - (qrSize > 0 ? qrSize + 8 * _s : 0);
-                double bankY = wy;
-                _g.DrawString("Bank details".ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, bankY, textW, 10), XStringFormats.TopLeft);
-                bankY += 10 * _s;
-                foreach (var bankLine in bankLines)
-                    bankY += Text(bankLine, F(8), _ink, _m, bankY, textW);
-                if (qrSize > 0)
-                {
-                    double qrX = _m + Width - bw - 14 * _s - qrSize;
-                    DrawQr(UpiLink(seller.UpiId, seller.Name, d.Payable, d.Number), qrX, wy, qrSize);
-                    _g.DrawString("Scan to pay by UPI", F(6.5), B(_dim),
-                        new XRect(qrX - 20, wy + qrSize + 1, qrSize + 40, 9), XStringFormats.TopCenter);
-                    bankY = Math.Max(bankY, wy + qrSize + 10 * _s);
-                }
-                wy = bankY;
+                double qrX = _m + Width - bw - 14 * _s - qrSize;
+                DrawQr(UpiLink(seller.UpiId, seller.Name, d.Payable, d.Number), qrX, wy, qrSize);
+                _g.DrawString("Scan to pay by UPI", F(6.5), B(_dim),
+                    new XRect(qrX - 20, wy + qrSize + 1, qrSize + 40, 9), XStringFormats.TopCenter);
+                bankY = Math.Max(bankY, wy + qrSize + 10 * _s);
             }
+            wy = bankY;
         }
 
         _y = Math.Max(ry2, wy) + 8 * _s;
@@ -517,9 +514,10 @@ public sealed class Renderer
         // Terms and notes on the left, signature on the right.
         double signW = 170 * _s;
         double termsW = Width - signW - 14 * _s;
-        Need(Math.Max(58 * _s, new[] { d.X.Terms, d.X.Notes }.Where(v => v.Trim().Length > 0).Sum(v => 14 * _s + Measure(v.Trim(), F(8), termsW))));
+        var termBlocks = new[] { ("Terms", d.X.Terms), ("Notes", d.X.Notes) };
+        Need(Math.Max(58 * _s, termBlocks.Where(t => t.Item2.Trim().Length > 0).Sum(t => 14 * _s + Measure(t.Item2.Trim(), F(8), termsW))));
         double ty = _y;
-        foreach (var (k, v) in new[] { ("Terms", d.X.Terms), ("Notes", d.X.Notes) })
+        foreach (var (k, v) in termBlocks)
         {
             if (v.Trim().Length == 0) continue;
             _g.DrawString(k.ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, ty, termsW, 10), XStringFormats.TopLeft);
