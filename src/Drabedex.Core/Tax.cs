@@ -172,16 +172,16 @@ public static class Tax
         decimal taxable = basis;
         if (inclusive)
         {
-            var lines = Math.Max(0, basis - cess);
-            t = Comp(R2(lines * 100 / (100 + l.Rate + l.CessPct)));
-            taxable = lines - (t.Cgst + t.Sgst + t.Igst + t.Cess);
+            var net = Math.Max(0, basis - cess);
+            t = Comp(R2(net * 100 / (100 + l.Rate + l.CessPct)));
+            taxable = net - (t.Cgst + t.Sgst + t.Igst + t.Cess);
             for (int k = 0; k < 2; ++k)
             {
                 var u = Comp(taxable);
                 if (u.Cgst + u.Sgst + u.Igst + u.Cess == t.Cgst + t.Sgst + t.Igst + t.Cess
                     || k == 1)
                     break;
-                t = u; taxable = lines - (t.Cgst + t.Sgst + t.Igst + t.Cess);
+                t = u; taxable = net - (t.Cgst + t.Sgst + t.Igst + t.Cess);
             }
         }
 

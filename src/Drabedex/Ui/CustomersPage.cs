@@ -31,9 +31,9 @@ public sealed class CustomersPage : BookPage
             var add = Writers.Mark(new Button { Content = "Add a customer" });
             add.Click += (_, _) => Edit(new Customer { BusinessId = B.Id });
             var import = Writers.Mark(Kit.Ghost("Import from Excel or CSV"));
-            import.Click += (_, _) => People.Import(this, B.Id, true);
+            import.Click += (_, _) => ListImport.Import(this, B.Id, true);
             var template = Kit.Ghost("Get the import template");
-            template.Click += (_, _) => People.Template(this, true);
+            template.Click += (_, _) => ListImport.Template(this, true);
 
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
             var leading = Kit.Inline(10, template, import, add);

@@ -18,13 +18,13 @@ public sealed class DashboardPage : BookPage
             Data.Dashboard(b.Id, monthStart, monthStart.AddMonths(1).AddDays(-1));
 
         var stats = Kit.Row(
-            Kit.Card(M($"Sales in {today:MMMM}", Money.Rupees(sales),
+            Kit.Card(Tile($"Sales in {today:MMMM}", Money.Rupees(sales),
                 Fmt.Count(invoices, "invoice", "invoices") + ", before tax, net of notes"), 16),
-            Kit.Card(M("Tax collected", Money.Rupees(tax), "CGST, SGST, IGST and cess charged this month"), 16),
-            Kit.Card(M("Outstanding", Money.Rupees(outstanding),
+            Kit.Card(Tile("Tax collected", Money.Rupees(tax), "CGST, SGST, IGST and cess charged this month"), 16),
+            Kit.Card(Tile("Outstanding", Money.Rupees(outstanding),
                 overdue > 0 ? Fmt.Count(overdue, "invoice is", "invoices are") + " overdue" : "Nothing overdue",
                 overdue > 0 ? Kit.Watch : null), 16),
-            Kit.Card(M("Drafts", drafts.ToString(), drafts > 0 ? "Waiting to be finalised" : "None waiting"), 16));
+            Kit.Card(Tile("Drafts", drafts.ToString(), drafts > 0 ? "Waiting to be finalised" : "None waiting"), 16));
 
         var notices = new List<UIElement>();
         if (Data.Integrity != "ok")
@@ -79,6 +79,6 @@ public sealed class DashboardPage : BookPage
         }
     }
 
-    internal static Stat M(string label, string value, string sub, System.Windows.Media.Brush? color = null)
+    internal static Stat Tile(string label, string value, string sub, System.Windows.Media.Brush? color = null)
     { var s = new Stat(label, 24, true); s.Set(value, sub, color); return s; }
 }

@@ -489,14 +489,14 @@ public sealed class DocWindow : Window
 
         bool pos = _d.ChargeTax && _d.CustState.Length > 0 && _d.PosState != _d.CustState;
         _posReasonField.Visibility = pos ? Visibility.Visible : Visibility.Collapsed;
-        bool oft = _db.State(_b.StateCode)?.UnionTerritory == true;
+        bool unionTerritory = _db.State(_b.StateCode)?.UnionTerritory == true;
         _taxKind.Text = !_d.ChargeTax
             ? _b.GstType == "composition" ? "Composition scheme: no tax is charged or shown."
             : _b.GstType == "unregistered" ? "Unregistered business: no GST is charged or shown."
             : "This kind of document shows no tax."
             : _d.InterState
             ? $"Place of supply {_db.StateName(_d.PosState)} is outside {_db.StateName(_b.StateCode)}: IGST."
-            : $"Place of supply {_db.StateName(_d.PosState)} is your own state: CGST + {(oft ? "UTGST" : "SGST")}.";
+            : $"Place of supply {_db.StateName(_d.PosState)} is your own state: CGST + {(unionTerritory ? "UTGST" : "SGST")}.";
 
         var rows = new List<string[]>();
         rows.Add(["Sub total", Money.Format(lines.Sum(l => l.Gross - l.LineDisc))]);
@@ -506,7 +506,7 @@ public sealed class DocWindow : Window
         {
             rows.Add(["Taxable value", Money.Format(_d.Taxable)]);
             if (_d.InterState) rows.Add(["IGST", Money.Format(_d.Igst)]);
-            else { rows.Add(["CGST", Money.Format(_d.Cgst)]); rows.Add([oft ? "UTGST" : "SGST", Money.Format(_d.Sgst)]); }
+            else { rows.Add(["CGST", Money.Format(_d.Cgst)]); rows.Add([unionTerritory ? "UTGST" : "SGST", Money.Format(_d.Sgst)]); }
             if (_d.Cess != 0) rows.Add(["Cess", Money.Format(_d.Cess)]);
             if (_d.ReverseCharge) rows.Add(["Less: tax payable by recipient", "-" + Money.Format(_d.Tax)]);
         }

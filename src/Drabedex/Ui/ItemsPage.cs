@@ -31,9 +31,9 @@ public sealed class ItemsPage : BookPage
             var add = Writers.Mark(new Button { Content = "Add an item" });
             add.Click += (_, _) => Edit(new Item { BusinessId = B.Id, Rate = 18 });
             var import = Writers.Mark(Kit.Ghost("Import from Excel or CSV"));
-            import.Click += (_, _) => People.Import(this, B.Id, false);
+            import.Click += (_, _) => ListImport.Import(this, B.Id, false);
             var template = Kit.Ghost("Get the import template");
-            template.Click += (_, _) => People.Template(this, false);
+            template.Click += (_, _) => ListImport.Template(this, false);
 
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
             var leading = Kit.Inline(10, template, import, add);

@@ -9,7 +9,7 @@ namespace Drabedex.Ui;
 
 /// <summary>Filling a business's book from an Excel or CSV list, and writing the template
 /// that the list should follow.</summary>
-public static class People
+public static class ListImport
 {
     public static void Template(DependencyObject from, bool customers)
     {
