@@ -103,7 +103,7 @@ public static class Backup
         var check = Db.Inspect(file);
         if (check is null)
             throw new RuleException("That file is not a Drabedex backup, or it is damaged.");
-        if (check.Value.Item1 > 1)
+        if (check.Value.Schema > Db.SchemaVersion)
             throw new RuleException(
                 "That backup was made by a newer version of Drabedex. Install the latest Drabedex, then restore it.");
 

@@ -522,7 +522,7 @@ END;");
 
         if (statutory && d.Type != "challan" && d.CustGstin.Length == 0)
         {
-            var limit = ThresholdOn("b2c_details_value", d.Date, 50000);
+            var limit = ThresholdOn(Seed.B2cDetailsValue, d.Date, 50000);
             if (d.Taxable >= limit && (d.CustName.Trim().Length == 0 || d.X.BillAddress.Trim().Length == 0 || !StateExists(d.CustState)))
                 Block($"For an unregistered buyer and a value of {Money.Rupees(limit)} or more, the buyer's name, address and state must be on the document.");
         }
@@ -555,7 +555,7 @@ END;");
 
         if (statutory && b.GstType != "unregistered")
         {
-            var digits = (int)ThresholdOn(b.LargeTurnover ? "hsn_digits_large" : "hsn_digits_small", d.Date, b.LargeTurnover ? 6 : 4);
+            var digits = (int)ThresholdOn(b.LargeTurnover ? Seed.HsnDigitsLarge : Seed.HsnDigitsSmall, d.Date, b.LargeTurnover ? 6 : 4);
             var exempt = !b.LargeTurnover && d.CustGstin.Length == 0;
             var bad = lines.Count(l => l.Hsn.Length == 0);
             if (bad > 0 && !exempt) Warn($"{Fmt.Count(bad, "line has", "lines have")} no HSN or SAC code. Your business is set to show at least {digits} digits.");
@@ -1563,7 +1563,7 @@ FROM doc WHERE business_id=$b AND type IN ('invoice', 'bos', 'credit', 'debit') 
     }
 
     /// <summary>The longest number permitted on a kind of document, in force on the date.</summary>
-    public int NumberMaxLength(DateOnly on) => (int)ThresholdOn("doc_number_max_length", on, 16);
+    public int NumberMaxLength(DateOnly on) => (int)ThresholdOn(Seed.NumberMaxLength, on, 16);
 
     public void SaveSeries(Series s)
     {

@@ -68,7 +68,7 @@ public sealed class BackupPage : PageBase
         {
             Business? b = Session.Business;
             if (b == null) { Kit.Say("There is no business to export yet.", true); return; }
-            var file = Ux.AskSave($"{b.Name} - everything {Clock.Today:yyyy-MM-dd}.xlsx", "Excel workbook (*.xlsx)|*.xlsx", ".xlsx");
+            var file = Ux.AskSave($"{b.Name} - everything {Clock.Today:yyyy-MM-dd}.xlsx", Ux.XlsxFilter, ".xlsx");
             if (file == null) return;
             if (Ux.Try(owner, () => Exchange.ExportEverything(Data, b.Id, file))) { Kit.Say("Saved " + file); Kit.Reveal(file); }
         };

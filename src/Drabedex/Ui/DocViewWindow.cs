@@ -209,7 +209,7 @@ namespace Drabedex.Ui
 
         private void SavePdf()
         {
-            string? file = Ux.AskSave(Exchange.PdfName(_d), "PDF document (*.pdf)|*.pdf", ".pdf");
+            string? file = Ux.AskSave(Exchange.PdfName(_d), Ux.PdfFilter, ".pdf");
             if (file == null) return;
             if (!Ux.Try(this, () => File.WriteAllBytes(file, Pdf()))) return;
             Logged("Saved as PDF");
@@ -247,7 +247,7 @@ namespace Drabedex.Ui
 
         private void SaveReceipt(Payment p)
         {
-            string? file = Ux.AskSave("Receipt " + p.ReceiptNo + ".pdf", "PDF document (*.pdf)|*.pdf", ".pdf");
+            string? file = Ux.AskSave("Receipt " + p.ReceiptNo + ".pdf", Ux.PdfFilter, ".pdf");
             if (file == null) return;
             if (Ux.Try(this, () => File.WriteAllBytes(file, Renderer.ReceiptPdf(p, _d, _b, _db, _options)))) Kit.Reveal(file);
         }

@@ -594,7 +594,7 @@ public static class Kit
         {
             FileName = System.IO.Path.GetFileName(suggested),
             InitialDirectory = System.IO.Path.GetDirectoryName(suggested) ?? "",
-            Filter = "PDF document (*.pdf)|*.pdf",
+            Filter = Ux.PdfFilter,
             DefaultExt = ".pdf",
             AddExtension = true,
             OverwritePrompt = true

@@ -14,7 +14,7 @@ public static class ListImport
     public static void Template(DependencyObject from, bool customers)
     {
         var file = Ux.AskSave(customers ? "Drabedex customers template.xlsx" : "Drabedex items template.xlsx",
-            "Excel workbook (*.xlsx)|*.xlsx", ".xlsx");
+            Ux.XlsxFilter, ".xlsx");
         if (file == null) return;
         if (Ux.Try(Ux.Owner(from), () => Exchange.WriteTemplate(file, customers))) Kit.Reveal(file);
     }
@@ -22,7 +22,7 @@ public static class ListImport
     public static void Import(DependencyObject from, long business, bool customers)
     {
         var owner = Ux.Owner(from);
-        var file = Ux.AskOpen("Excel or CSV (*.xlsx;*.csv)|*.xlsx;*.csv");
+        var file = Ux.AskOpen(Ux.TableFilter);
         if (file == null) return;
         List<string[]> rows;
         Exchange.ImportResult? result = null;

@@ -45,7 +45,7 @@ public sealed class ReportsPage : BookPage
             all.Click += (_, _) =>
             {
                 var to = Ux.AskSave($"Drabedex registers {_from:yyyy-MM-dd} to {_to:yyyy-MM-dd}.xlsx",
-                    "Excel workbook (*.xlsx)|*.xlsx", ".xlsx");
+                    Ux.XlsxFilter, ".xlsx");
                 if (to is null) return;
                 if (Ux.Try(Ux.Owner(this), () => Exchange.WriteXlsx(to,
                     Db.ReportList.Select(r => Data.RunReport(r.Query, B!.Id, _from, _to)).ToArray()))) Kit.Reveal(to);
@@ -118,7 +118,7 @@ public sealed class ReportsPage : BookPage
 
         var children = new List<UIElement> { scroll };
         if (rep.Rows.Count > 500)
-            children.Add(Kit.T($"Showing the first {500} of {rep.Rows.Count:N0} rows, with the totals of all of them last. The exports have every row.", 12, Kit.Watch, wrap: true));
+            children.Add(Kit.T($"Showing the first 500 of {rep.Rows.Count:N0} rows, with the totals of all of them last. The exports have every row.", 12, Kit.Watch, wrap: true));
         children.AddRange(rep.Notes.Select(n => (UIElement)Kit.T(n, 12, Kit.Faint, wrap: true)));
         _out.Children.Add(Kit.Titled(rep.Title + "  (" + rep.Subtitle.Split('\n').Last() + ")", Kit.Stack(8, children.ToArray())));
     }
@@ -128,7 +128,7 @@ public sealed class ReportsPage : BookPage
     {
         var name = $"{report.Title} {Clock.Today:yyyy-MM-dd}";
         var file = Ux.AskSave(name + (excel ? ".xlsx" : ".pdf"),
-            excel ? "Excel workbook (*.xlsx)|*.xlsx" : "PDF document (*.pdf)|*.pdf", excel ? ".xlsx" : ".pdf");
+            excel ? Ux.XlsxFilter : Ux.PdfFilter, excel ? ".xlsx" : ".pdf");
         if (file is null) return;
         if (!Ux.Try(Ux.Owner(from), () =>
         {

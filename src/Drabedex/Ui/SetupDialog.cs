@@ -49,7 +49,7 @@ public static class SetupDialog
                 statePick.SelectedIndex = states.FindIndex(s => s.Code == g[..2]);
             }
         };
-        var turnover = db.ThresholdOn("einvoice_turnover", Clock.Today, 5_00_00_000);
+        var turnover = db.ThresholdOn(Seed.EinvoiceTurnover, Clock.Today, 5_00_00_000);
         var form = Kit.Stack(12, new UIElement[]
         {
             Kit.Row(Kit.Field("Legal name of the business", name), Kit.Field("Trade name, if different", trade)),
