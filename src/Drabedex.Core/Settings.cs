@@ -1,6 +1,6 @@
 namespace Drabedex.Core;
 
-/// <summary>Preferences that are about this machine and this person — kept out of the synced ledger.</summary>
+/// <summary>Preferences that are about this machine and this person, kept as JSON in the store's state table.</summary>
 public sealed class Settings
 {
     /// <summary>The colour theme; "system" by default.</summary>

@@ -74,8 +74,7 @@ namespace Drabedex.Ui
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
 
             var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            var side = scroll;
-            side.Content = new Border { Child = _side, Padding = new Thickness(16, 16, 12, 16) };
+            scroll.Content = new Border { Child = _side, Padding = new Thickness(16, 16, 12, 16) };
             scroll.Background = Kit.Side;
             Grid.SetColumn(scroll, 1);
             content.Children.Add(_pages); content.Children.Add(scroll);

@@ -1,11 +1,11 @@
 // The building blocks every page is made from — cards, stat tiles, tables,
-// meters, form rows. Nothing here knows about a health check, and that is
+// meters, form rows. Nothing here knows about invoices or tax, and that is
 // the point: a page says what to *show* and this file makes it look the same
-// everywhere, so a new device screen does not have to relearn the programme.
+// everywhere, so a new page does not have to relearn the programme.
 //
-// Colours are not named here. They are the shared resources the app's Shell
-// already carries (Bg, Panel, Fg, Accent…), picked at start-up and follow
-// Windows — which is why every screen slots into the theme the user chose.
+// Colours are named once, in the palette below: its brushes, and the
+// application resources of the same names that App.xaml's styles read,
+// follow the theme — which is why every screen slots into the one chosen.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,7 +20,7 @@ namespace Drabedex.Ui;
 
 public static class Kit
 {
-    // Where a control hands off to another page ("Open eMMC card details").
+    // Where a control hands off to another page ("Back up now" opens Backup).
     // Null in a host with one page, which then only explains.
     public static Action<string>? Navigate;
 
@@ -171,7 +171,7 @@ public static class Kit
             FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
 
             // Rows stay one line and say so with an ellipsis rather than
-            // stretching a card to fit whatever a device's name ran to.
+            // stretching a card to fit whatever a customer's name ran to.
             TextTrimming = wrap || log ? TextTrimming.None : TextTrimming.CharacterEllipsis,
             TextWrapping = wrap || log ? TextWrapping.Wrap : TextWrapping.NoWrap
         };
@@ -631,7 +631,7 @@ public sealed class Stat : StackPanel
     }
 }
 
-/// A horizontal bar at a percentage — drive fullness, with a colour.
+/// A horizontal bar at a percentage, with a colour.
 public sealed class Meter : Border
 {
     double _pct;
@@ -662,7 +662,7 @@ public sealed class Meter : Border
     void Apply() => _fill.Width = Math.Max(0, ActualWidth * _pct / 100);
 }
 
-/// A flat table — monitoring's figures, sharing's card list. WPF's DataGrid
+/// A flat table — a document's totals, the licence comparison. WPF's DataGrid
 /// carries its own white chrome across every theme and columns it can neither
 /// right-align nor de-emphasise without template surgery; this is the whole
 /// widget instead, on palette resources, so it matches by construction.
@@ -693,7 +693,7 @@ public sealed class Table : Grid
         RowDefinitions.Clear();
         RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        // Header names every data column. A nameless column — a sparkline's —
+        // Header names every data column. A nameless column — the comparison's first —
         // shows no label rather than one the data has no cell for.
         if (_cols.Any(c => c.Name != ""))
         {
@@ -725,8 +725,8 @@ public sealed class Table : Grid
             {
                 var text = rows[r][c];
 
-                // The first column is what the row is _about_ — a device, a
-                // share — so it carries the text colour; the rest are figures
+                // The first column is what the row is _about_ — a total, a
+                // feature — so it carries the text colour; the rest are figures
                 // and sit in the softer one. A tint from `color` wins.
                 var size = 12.5;
                 Brush? fg = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
