@@ -178,15 +178,15 @@ public sealed class Renderer
         bool gstOn = d.ChargeTax;
 
         // What the GST breakup column heads call the State portion.
-        string taxName = db.State(seller.StateCode)?.UnionTerritory == true ? "UTGST" : "SGST";
+        string taxName = db.State(seller.StateCode)?.UnionTerritory == true ? Words.Utgst : Words.Sgst;
 
         var lines = d.Entered.ToList();
         _onNewPage = () =>
         {
             // Cancels and drafts are flagged on every page, not only the first one.
             if (d.IsCancelled || d.IsDraft)
-                Watermark(d.IsCancelled ? "CANCELLED" : "DRAFT");
-            string foot = (d.Title + " " + d.Number).Trim() + (pages > 0 ? $"   Page {_page} / {pages}" : "");
+                Watermark(d.IsCancelled ? Words.Cancelled : Words.Draft);
+            string foot = (d.Title + " " + d.Number).Trim() + (pages > 0 ? $"   {Words.Page} {_page} / {pages}" : "");
             _g.DrawString(foot, F(7), B(_dim), new XRect(_m, _h - _m - 4 * _s, Width, 10), XStringFormats.TopRight);
             if (_page > 1) _y += 4;
         };
@@ -197,7 +197,7 @@ public sealed class Renderer
         // Composition sellers may not collect tax; label the document instead of inventing tax.
         if (seller.GstType == "composition" && d.Type is "invoice" or "bos")
         {
-            _g.DrawString("Composition taxable person, not eligible to collect tax on supplies", F(7.5, true), B(_ink),
+            _g.DrawString(Words.Composition, F(7.5, true), B(_ink),
                 new XRect(_m, _y, Width, 10), XStringFormats.TopCenter);
             _y += 13 * _s;
             top = _y;
@@ -226,9 +226,9 @@ public sealed class Renderer
         nameY += Text(string.Join(", ", new[] { seller.Address.Replace("\r", "").Replace("\n", ", "), seller.City, seller.Pin }.Where(p => p.Length > 0)),
             F(8), _ink, nameX, nameY, nameW);
         string st = db.StateName(seller.StateCode);
-        nameY += Text($"State: {st} ({seller.StateCode})", F(8), _ink, nameX, nameY, nameW);
+        nameY += Text($"{Words.State}: {st} ({seller.StateCode})", F(8), _ink, nameX, nameY, nameW);
         if (seller.Gstin.Length > 0)
-            nameY += Text("GSTIN: " + seller.Gstin + (seller.Pan.Length > 0 ? "    PAN: " + seller.Pan : ""), F(8, true), _ink, nameX, nameY, nameW);
+            nameY += Text($"{Words.Gstin}: " + seller.Gstin + (seller.Pan.Length > 0 ? "    PAN: " + seller.Pan : ""), F(8, true), _ink, nameX, nameY, nameW);
         string sm = string.Join("    ", new[] { seller.Phone, seller.Email }.Where(p => p.Length > 0));
         if (sm.Length > 0) nameY += Text(sm, F(8), _dim, nameX, nameY, nameW);
 
@@ -257,14 +257,14 @@ public sealed class Renderer
 
         var box = new List<(string, string)>
         {
-            ("No.", d.Number.Length > 0 ? d.Number : "-"),
-            ("Date", d.Date.ToString("dd-MM-yyyy", Inv)),
+            (Words.Number, d.Number.Length > 0 ? d.Number : "-"),
+            (Words.Date, d.Date.ToString("dd-MM-yyyy", Inv)),
         };
-        if (d.DueDate is { } due) box.Add(("Due date", due.ToString("dd-MM-yyyy", Inv)));
-        if (gstOn) box.Add(("Place of supply", db.StateName(d.PosState) + " (" + d.PosState + ")"));
-        if (gstOn) box.Add(("Reverse charge", d.ReverseCharge ? "Yes" : "No"));
-        if (d.X.PoRef.Length > 0) box.Add(("PO reference", d.X.PoRef + (d.X.PoDate.Length > 0 ? ", " + d.X.PoDate : "")));
-        if (d.Type is "credit" or "debit") box.Add(("Against invoice", d.X.RefNumber + (DateOnly.TryParse(d.X.RefDate, out var rd) ? ", " + rd.ToString("dd-MM-yyyy", Inv) : "")));
+        if (d.DueDate is { } due) box.Add((Words.Due, due.ToString("dd-MM-yyyy", Inv)));
+        if (gstOn) box.Add((Words.PlaceOfSupply, db.StateName(d.PosState) + " (" + d.PosState + ")"));
+        if (gstOn) box.Add((Words.ReverseCharge, d.ReverseCharge ? "Yes" : "No"));
+        if (d.X.PoRef.Length > 0) box.Add((Words.PoRef, d.X.PoRef + (d.X.PoDate.Length > 0 ? ", " + d.X.PoDate : "")));
+        if (d.Type is "credit" or "debit") box.Add((Words.Against, d.X.RefNumber + (DateOnly.TryParse(d.X.RefDate, out var rd) ? ", " + rd.ToString("dd-MM-yyyy", Inv) : "")));
 
         foreach (var (k, v) in box)
         {
@@ -288,25 +288,25 @@ public sealed class Renderer
             if (address.Length > 0)
                 py += Text(address.Replace("\r", "").Replace("\n", ", "), F(8), _ink, px, py, half);
             if (stateCode.Length > 0)
-                py += Text($"State: {db.StateName(stateCode)} ({stateCode})", F(8), _ink, px, py, half);
+                py += Text($"{Words.State}: {db.StateName(stateCode)} ({stateCode})", F(8), _ink, px, py, half);
             if (gstin.Length > 0)
-                py += Text("GSTIN: " + gstin, F(8, true), _ink, px, py, half);
+                py += Text($"{Words.Gstin}: " + gstin, F(8, true), _ink, px, py, half);
             if (more.Length > 0)
                 py += Text(more, F(8), _dim, px, py, half);
             return py;
         }
 
-        string buyerGstin = d.CustGstin.Length > 0 ? d.CustGstin : (gstOn && d.CustName.Length > 0 ? "Unregistered" : "");
-        double y1 = Party("Bill to", _m, d.CustName, d.X.BillAddress, d.CustState, buyerGstin,
+        string buyerGstin = d.CustGstin.Length > 0 ? d.CustGstin : (gstOn && d.CustName.Length > 0 ? Words.Unregistered : "");
+        double y1 = Party(Words.BillTo, _m, d.CustName, d.X.BillAddress, d.CustState, buyerGstin,
             string.Join("    ", new[] { d.X.CustPhone, d.X.CustEmail }.Where(p => p.Length > 0)));
 
         var y2 = _y;
         var ship = new List<string>();
-        if (d.X.Transporter.Length > 0) ship.Add($"Transport: {d.X.Transporter}");
-        if (d.X.Vehicle.Length > 0) ship.Add($"Vehicle: {d.X.Vehicle}");
-        if (d.X.LrNo.Length > 0) ship.Add($"LR / docket no.: {d.X.LrNo}");
+        if (d.X.Transporter.Length > 0) ship.Add($"{Words.Transport}: {d.X.Transporter}");
+        if (d.X.Vehicle.Length > 0) ship.Add($"{Words.Vehicle}: {d.X.Vehicle}");
+        if (d.X.LrNo.Length > 0) ship.Add($"{Words.LrNo}: {d.X.LrNo}");
         if (d.X.ShipAddress.Length > 0 || ship.Count > 0)
-            y2 = Party("Ship to", _m + half + 12,
+            y2 = Party(Words.ShipTo, _m + half + 12,
                 d.X.ShipAddress.Length > 0 ? d.CustName : "",
                 d.X.ShipAddress.Length > 0 ? d.X.ShipAddress : d.X.BillAddress,
                 d.X.ShipState.Length > 0 ? d.X.ShipState : d.CustState,
@@ -321,15 +321,15 @@ public sealed class Renderer
 
         var cols = new List<(string Head, double Weight, bool Right)>
         {
-            ("#", 0.28, false), ("Description", 3.4, false)
+            ("#", 0.28, false), (Words.Item, 3.4, false)
         };
-        if (anyHsn) cols.Add(("HSN/SAC", 0.85, false));
-        cols.Add(("Qty", 0.75, true));
-        cols.Add(("Unit", 0.55, false));
-        cols.Add(("Rate", 1.1, true));
-        if (anyDisc) cols.Add(("Discount", 0.95, true));
-        if (gstOn) cols.Add(("GST %", 0.7, true));
-        cols.Add(("Amount", 1.3, true));
+        if (anyHsn) cols.Add((Words.Hsn, 0.85, false));
+        cols.Add((Words.Qty, 0.75, true));
+        cols.Add((Words.Unit, 0.55, false));
+        cols.Add((Words.Price, 1.1, true));
+        if (anyDisc) cols.Add((Words.Discount, 0.95, true));
+        if (gstOn) cols.Add((Words.Gst, 0.7, true));
+        cols.Add((Words.Amount, 1.3, true));
 
         double cw = Width / cols.Sum(c => c.Weight);
         var xs = new double[cols.Count + 1];
@@ -409,18 +409,18 @@ public sealed class Renderer
         decimal sub = lines.Sum(l => l.Gross - l.LineDisc);
         decimal invDisc = lines.Sum(l => l.InvDisc);
 
-        totals.Add(("Sub total", Money.Format(sub), false));
-        if (invDisc != 0) totals.Add(("Discount", "-" + Money.Format(invDisc), false));
-        if (d.X.Shipping != 0) totals.Add(("Shipping and handling", Money.Format(d.X.Shipping), false));
+        totals.Add((Words.SubTotal, Money.Format(sub), false));
+        if (invDisc != 0) totals.Add((Words.InvoiceDiscount, "-" + Money.Format(invDisc), false));
+        if (d.X.Shipping != 0) totals.Add((Words.Shipping, Money.Format(d.X.Shipping), false));
         if (gstOn)
         {
-            totals.Add(("Taxable value", Money.Format(d.Taxable), false));
-            if (d.InterState) totals.Add(("IGST", Money.Format(d.Igst), false));
-            else { totals.Add(("CGST", Money.Format(d.Cgst), false)); totals.Add((taxName, Money.Format(d.Sgst), false)); }
-            if (d.Cess != 0) totals.Add(("Cess", Money.Format(d.Cess), false));
+            totals.Add((Words.Taxable, Money.Format(d.Taxable), false));
+            if (d.InterState) totals.Add((Words.Igst, Money.Format(d.Igst), false));
+            else { totals.Add((Words.Cgst, Money.Format(d.Cgst), false)); totals.Add((taxName, Money.Format(d.Sgst), false)); }
+            if (d.Cess != 0) totals.Add((Words.Cess, Money.Format(d.Cess), false));
         }
-        if (d.RoundOff != 0) totals.Add(("Round off", Money.Format(d.RoundOff), false));
-        totals.Add(("Total", "₹ " + Money.Format(d.Payable), true));
+        if (d.RoundOff != 0) totals.Add((Words.RoundOff, Money.Format(d.RoundOff), false));
+        totals.Add((Words.Total, "₹ " + Money.Format(d.Payable), true));
 
         double bw = 205 * _s, bx = Right - bw;
         double rowH2 = 13 * _s;
@@ -440,7 +440,7 @@ public sealed class Renderer
         double words = 13 * _s + Measure(Money.InWords(d.Payable), F(8.5, true), wordsW)
                        + (d.Inclusive ? Measure(Words.Inclusive, F(7.5), wordsW) : 0)
                        + (d.ReverseCharge ? Measure(Words.RcmNote, F(7.5, true), wordsW) : 0)
-                       + (d.Type is "credit" or "debit" && d.X.Reason.Length > 0 ? Measure("Reason: " + d.X.Reason, F(8), wordsW) : 0)
+                       + (d.Type is "credit" or "debit" && d.X.Reason.Length > 0 ? Measure($"{Words.Reason}: " + d.X.Reason, F(8), wordsW) : 0)
                        + (bank ? 4 * _s + Math.Max(10 * _s + bankLines.Sum(l => Measure(l, F(8), textW)),
                            qrSize > 0 ? qrSize + 10 * _s : 0) : 0);
         Need(Math.Max(Math.Max(block, words), 70 * _s));
@@ -469,19 +469,19 @@ public sealed class Renderer
         double wy = _y;
 
         // Amount in words as well as figures, beside the totals.
-        _g.DrawString("Amount in words".ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, wy, Width - bw - 14 * _s, 10), XStringFormats.TopLeft);
+        _g.DrawString(Words.InWords.ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, wy, Width - bw - 14 * _s, 10), XStringFormats.TopLeft);
         wy += 10 * _s;
         wy += Text(Money.InWords(d.Payable), F(8.5, true), _ink, _m, wy, Width - bw - 14 * _s) + 3 * _s;
-        if (d.Inclusive) wy += Text("Prices include tax.", F(7.5), _dim, _m, wy, Width - bw - 14 * _s);
-        if (d.ReverseCharge) wy += Text("Tax on this supply is payable by the recipient under reverse charge and is not included in the total.", F(7.5, true), _ink, _m, wy, Width - bw - 14 * _s);
-        if (d.Type is "credit" or "debit" && d.X.Reason.Length > 0) wy += Text("Reason: " + d.X.Reason, F(8), _ink, _m, wy, Width - bw - 14 * _s);
+        if (d.Inclusive) wy += Text(Words.Inclusive, F(7.5), _dim, _m, wy, Width - bw - 14 * _s);
+        if (d.ReverseCharge) wy += Text(Words.RcmNote, F(7.5, true), _ink, _m, wy, Width - bw - 14 * _s);
+        if (d.Type is "credit" or "debit" && d.X.Reason.Length > 0) wy += Text($"{Words.Reason}: " + d.X.Reason, F(8), _ink, _m, wy, Width - bw - 14 * _s);
 
         // Bank details, with a UPI QR beside them when asked for.
         if (bank)
         {
             wy += 4 * _s;
             double bankY = wy;
-            _g.DrawString("Bank details".ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, bankY, textW, 10), XStringFormats.TopLeft);
+            _g.DrawString(Words.Bank.ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, bankY, textW, 10), XStringFormats.TopLeft);
             bankY += 10 * _s;
             foreach (var bankLine in bankLines)
                 bankY += Text(bankLine, F(8), _ink, _m, bankY, textW);
@@ -489,7 +489,7 @@ public sealed class Renderer
             {
                 double qrX = _m + Width - bw - 14 * _s - qrSize;
                 DrawQr(UpiLink(seller.UpiId, seller.Name, d.Payable, d.Number), qrX, wy, qrSize);
-                _g.DrawString("Scan to pay by UPI", F(6.5), B(_dim),
+                _g.DrawString(Words.ScanToPay, F(6.5), B(_dim),
                     new XRect(qrX - 20, wy + qrSize + 1, qrSize + 40, 9), XStringFormats.TopCenter);
                 bankY = Math.Max(bankY, wy + qrSize + 10 * _s);
             }
@@ -501,11 +501,11 @@ public sealed class Renderer
         if (gstOn && d.Lines.Any(l => l.Kind == TaxKind.Taxable))
         {
             var taxed = d.Lines.Where(l => l.Kind == TaxKind.Taxable).ToList();
-            Breakup("Tax summary by rate", "Rate",
+            Breakup(Words.TaxByRate, Words.Rate,
                 taxed.GroupBy(l => Money.Plain(l.Rate) + "%").OrderBy(g => g.First().Rate),
                 d.InterState, taxName, d.Cess != 0);
             if (anyHsn)
-                Breakup("Tax summary by HSN/SAC", "HSN/SAC",
+                Breakup(Words.TaxByHsn, Words.Hsn,
                     taxed.GroupBy(l => (l.Hsn.Length > 0 ? l.Hsn : "-") + " @ " + Money.Plain(l.Rate) + "%")
                          .OrderBy(g => g.Key, StringComparer.Ordinal),
                     d.InterState, taxName, d.Cess != 0);
@@ -514,7 +514,7 @@ public sealed class Renderer
         // Terms and notes on the left, signature on the right.
         double signW = 170 * _s;
         double termsW = Width - signW - 14 * _s;
-        var termBlocks = new[] { ("Terms", d.X.Terms), ("Notes", d.X.Notes) };
+        var termBlocks = new[] { (Words.Terms, d.X.Terms), (Words.Notes, d.X.Notes) };
         Need(Math.Max(58 * _s, termBlocks.Where(t => t.Item2.Trim().Length > 0).Sum(t => 14 * _s + Measure(t.Item2.Trim(), F(8), termsW))));
         double ty = _y;
         foreach (var (k, v) in termBlocks)
@@ -527,7 +527,7 @@ public sealed class Renderer
 
         double signX = Right - signW;
         double sy = _y;
-        _g.DrawString("For " + seller.Name, F(8, true), B(_ink), new XRect(signX, sy, signW, 10), XStringFormats.TopRight);
+        _g.DrawString($"{Words.For} " + seller.Name, F(8, true), B(_ink), new XRect(signX, sy, signW, 10), XStringFormats.TopRight);
         sy += 12 * _s;
         using (var sig = Picture(now.Signature))
         {
@@ -539,7 +539,7 @@ public sealed class Renderer
         }
         sy += 32 * _s;
         _g.DrawLine(new XPen(_line, 0.6), signX + 30 * _s, sy, Right, sy);
-        _g.DrawString("Authorised signatory", F(7.5), B(_dim), new XRect(signX, sy + 2, signW, 10), XStringFormats.TopRight);
+        _g.DrawString(Words.Signatory, F(7.5), B(_dim), new XRect(signX, sy + 2, signW, 10), XStringFormats.TopRight);
         _y = Math.Max(ty, sy + 14 * _s);
         _g.Dispose();
         return _page;
@@ -550,11 +550,11 @@ public sealed class Renderer
     {
         var rows = groups.Select(g => (g.Key, Taxable: g.Sum(l => l.Taxable), Cgst: g.Sum(l => l.Cgst),
             Sgst: g.Sum(l => l.Sgst), Igst: g.Sum(l => l.Igst), Cess: g.Sum(l => l.Cess))).ToList();
-        var heads = new List<(string Head, double W)> { (keyHead, 1.6), ("Taxable value", 1.2) };
-        if (inter) heads.Add(("IGST", 1));
-        else { heads.Add(("CGST", 1)); heads.Add((sgstName, 1)); }
-        if (cess) heads.Add(("Cess", 1));
-        heads.Add(("Total tax", 1.1));
+        var heads = new List<(string Head, double W)> { (keyHead, 1.6), (Words.Taxable, 1.2) };
+        if (inter) heads.Add((Words.Igst, 1));
+        else { heads.Add((Words.Cgst, 1)); heads.Add((sgstName, 1)); }
+        if (cess) heads.Add((Words.Cess, 1));
+        heads.Add((Words.TotalTax, 1.1));
 
         double rowH = 11.5 * _s, cw = Width / heads.Sum(h => h.W);
 
@@ -592,7 +592,7 @@ public sealed class Renderer
             Row(Cells(r.Key, r.Taxable, r.Cgst, r.Sgst, r.Igst, r.Cess), false);
 
         Rule(_y, _line, 0.5);
-        Row(Cells("Total", rows.Sum(t => t.Taxable), rows.Sum(t => t.Cgst), rows.Sum(t => t.Sgst),
+        Row(Cells(Words.Total, rows.Sum(t => t.Taxable), rows.Sum(t => t.Cgst), rows.Sum(t => t.Sgst),
             rows.Sum(t => t.Igst), rows.Sum(t => t.Cess)), true);
         _y += 6 * _s;
     }
