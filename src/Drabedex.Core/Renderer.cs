@@ -225,12 +225,12 @@ public sealed class Renderer
 
         nameY += Text(string.Join(", ", new[] { seller.Address.Replace("\r", "").Replace("\n", ", "), seller.City, seller.Pin }.Where(p => p.Length > 0)),
             F(8), _ink, nameX, nameY, nameW);
-        string st = db.StateName(seller.StateCode);
-        nameY += Text($"{Words.State}: {st} ({seller.StateCode})", F(8), _ink, nameX, nameY, nameW);
+        string stateName = db.StateName(seller.StateCode);
+        nameY += Text($"{Words.State}: {stateName} ({seller.StateCode})", F(8), _ink, nameX, nameY, nameW);
         if (seller.Gstin.Length > 0)
             nameY += Text($"{Words.Gstin}: " + seller.Gstin + (seller.Pan.Length > 0 ? "    PAN: " + seller.Pan : ""), F(8, true), _ink, nameX, nameY, nameW);
-        string sm = string.Join("    ", new[] { seller.Phone, seller.Email }.Where(p => p.Length > 0));
-        if (sm.Length > 0) nameY += Text(sm, F(8), _dim, nameX, nameY, nameW);
+        string contact = string.Join("    ", new[] { seller.Phone, seller.Email }.Where(p => p.Length > 0));
+        if (contact.Length > 0) nameY += Text(contact, F(8), _dim, nameX, nameY, nameW);
 
         // Voucher block, right column: Number, Date, reverse charge, PO.
         double headX = Right - headW;
@@ -277,11 +277,11 @@ public sealed class Renderer
         _y += 7 * _s;
 
         // Party block: two columns, Bill to / Ship to.
-        double half = (Width - 12) / 2, y0 = _y;
+        double half = (Width - 12) / 2, partyY = _y;
 
         double Party(string heading, double px, string name, string address, string stateCode, string gstin, string more)
         {
-            double py = y0;
+            double py = partyY;
             _g.DrawString(heading.ToUpperInvariant(), F(7, true), B(_dim), new XRect(px, py, half, 10), XStringFormats.TopLeft);
             py += 10 * _s;
             py += Text(name.Length > 0 ? name : "-", F(9.5, true), _ink, px, py, half);
@@ -297,21 +297,21 @@ public sealed class Renderer
         }
 
         string buyerGstin = d.CustGstin.Length > 0 ? d.CustGstin : (gstOn && d.CustName.Length > 0 ? Words.Unregistered : "");
-        double y1 = Party(Words.BillTo, _m, d.CustName, d.X.BillAddress, d.CustState, buyerGstin,
+        double billY = Party(Words.BillTo, _m, d.CustName, d.X.BillAddress, d.CustState, buyerGstin,
             string.Join("    ", new[] { d.X.CustPhone, d.X.CustEmail }.Where(p => p.Length > 0)));
 
-        var y2 = _y;
+        var shipY = _y;
         var ship = new List<string>();
         if (d.X.Transporter.Length > 0) ship.Add($"{Words.Transport}: {d.X.Transporter}");
         if (d.X.Vehicle.Length > 0) ship.Add($"{Words.Vehicle}: {d.X.Vehicle}");
         if (d.X.LrNo.Length > 0) ship.Add($"{Words.LrNo}: {d.X.LrNo}");
         if (d.X.ShipAddress.Length > 0 || ship.Count > 0)
-            y2 = Party(Words.ShipTo, _m + half + 12,
+            shipY = Party(Words.ShipTo, _m + half + 12,
                 d.X.ShipAddress.Length > 0 ? d.CustName : "",
                 d.X.ShipAddress.Length > 0 ? d.X.ShipAddress : d.X.BillAddress,
                 d.X.ShipState.Length > 0 ? d.X.ShipState : d.CustState,
                 "", string.Join("    ", ship));
-        _y = Math.Max(y1, y2) + 8 * _s;
+        _y = Math.Max(billY, shipY) + 8 * _s;
 
         // Item table. A single table carries every line, even if it runs to more than one page:
         // PDF has no native continuation, so paging is done by measuring each row first and
@@ -367,12 +367,12 @@ public sealed class Renderer
         for (int i = 0; i < lines.Count; i++)
         {
             var l = lines[i];
-            double nameW2 = xs[2] - xs[1] - 2 * pad;
+            double descW = xs[2] - xs[1] - 2 * pad;
 
             // Wrapped height of every wrappable cell in the row, so a tall description can move the
             // whole row and every cell inside it stays level.
-            double rowH = Measure(l.Name, body, nameW2)
-                          + (l.Description.Length > 0 ? Measure(l.Description, small, nameW2) : 0) + 2 * pad;
+            double rowH = Measure(l.Name, body, descW)
+                          + (l.Description.Length > 0 ? Measure(l.Description, small, descW) : 0) + 2 * pad;
 
             if (_y + rowH > _h - _m - 14 * _s)
             {
@@ -385,9 +385,9 @@ public sealed class Renderer
             double ry = _y + pad;
             int c = 0;
             Cell(c++, (i + 1).ToString(Inv));
-            double namY = Text(l.Name, body, _ink, xs[1] + pad, ry, nameW2);
+            double nameH = Text(l.Name, body, _ink, xs[1] + pad, ry, descW);
             if (l.Description.Length > 0)
-                Text(l.Description, small, _dim, xs[1] + pad, ry + namY, nameW2);
+                Text(l.Description, small, _dim, xs[1] + pad, ry + nameH, descW);
             c = 2;
             if (anyHsn) Cell(c++, l.Hsn);
             Cell(c++, Money.Number(l.Qty));
@@ -423,8 +423,8 @@ public sealed class Renderer
         totals.Add((Words.Total, "₹ " + Money.Format(d.Payable), true));
 
         double bw = 205 * _s, bx = Right - bw;
-        double rowH2 = 13 * _s;
-        double block = totals.Count * rowH2 + 8 * _s;
+        double totalRowH = 13 * _s;
+        double block = totals.Count * totalRowH + 8 * _s;
 
         // The amount in words, bank details and UPI QR stand beside the totals, and are often the taller of the two.
         double wordsW = Width - bw - 14 * _s;
@@ -445,36 +445,36 @@ public sealed class Renderer
                            qrSize > 0 ? qrSize + 10 * _s : 0) : 0);
         Need(Math.Max(Math.Max(block, words), 70 * _s));
 
-        double ry2 = _y;
+        double totalsY = _y;
         foreach (var (k, v, big) in totals)
         {
             if (big)
             {
-                ry2 += 2 * _s;
-                if (_template == "plain") _g.DrawLine(new XPen(_ink, 0.8), bx, ry2, Right, ry2);
-                else _g.DrawRectangle(B(_template == "classic" ? _accent : _soft), bx, ry2, bw, rowH2 + 4 * _s);
+                totalsY += 2 * _s;
+                if (_template == "plain") _g.DrawLine(new XPen(_ink, 0.8), bx, totalsY, Right, totalsY);
+                else _g.DrawRectangle(B(_template == "classic" ? _accent : _soft), bx, totalsY, bw, totalRowH + 4 * _s);
                 var fg = _template == "classic" ? XColors.White : _ink;
-                _g.DrawString(k, F(10, true), B(fg), new XRect(bx + pad, ry2 + 3 * _s, bw * 0.5, 12), XStringFormats.TopLeft);
-                _g.DrawString(v, F(10, true), B(fg), new XRect(bx + bw * 0.4, ry2 + 3 * _s, bw * 0.6 - pad, 12), XStringFormats.TopRight);
-                ry2 += rowH2 + 4 * _s;
+                _g.DrawString(k, F(10, true), B(fg), new XRect(bx + pad, totalsY + 3 * _s, bw * 0.5, 12), XStringFormats.TopLeft);
+                _g.DrawString(v, F(10, true), B(fg), new XRect(bx + bw * 0.4, totalsY + 3 * _s, bw * 0.6 - pad, 12), XStringFormats.TopRight);
+                totalsY += totalRowH + 4 * _s;
             }
             else
             {
-                _g.DrawString(k, F(8.5), B(_dim), new XRect(bx + pad, ry2, bw * 0.55, 10), XStringFormats.TopLeft);
-                _g.DrawString(v, F(8.5), B(_ink), new XRect(bx + bw * 0.45, ry2, bw * 0.55 - pad, 10), XStringFormats.TopRight);
-                ry2 += rowH2;
+                _g.DrawString(k, F(8.5), B(_dim), new XRect(bx + pad, totalsY, bw * 0.55, 10), XStringFormats.TopLeft);
+                _g.DrawString(v, F(8.5), B(_ink), new XRect(bx + bw * 0.45, totalsY, bw * 0.55 - pad, 10), XStringFormats.TopRight);
+                totalsY += totalRowH;
             }
         }
 
         double wy = _y;
 
         // Amount in words as well as figures, beside the totals.
-        _g.DrawString(Words.InWords.ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, wy, Width - bw - 14 * _s, 10), XStringFormats.TopLeft);
+        _g.DrawString(Words.InWords.ToUpperInvariant(), F(7, true), B(_dim), new XRect(_m, wy, wordsW, 10), XStringFormats.TopLeft);
         wy += 10 * _s;
-        wy += Text(Money.InWords(d.Payable), F(8.5, true), _ink, _m, wy, Width - bw - 14 * _s) + 3 * _s;
-        if (d.Inclusive) wy += Text(Words.Inclusive, F(7.5), _dim, _m, wy, Width - bw - 14 * _s);
-        if (d.ReverseCharge) wy += Text(Words.RcmNote, F(7.5, true), _ink, _m, wy, Width - bw - 14 * _s);
-        if (d.Type is "credit" or "debit" && d.X.Reason.Length > 0) wy += Text($"{Words.Reason}: " + d.X.Reason, F(8), _ink, _m, wy, Width - bw - 14 * _s);
+        wy += Text(Money.InWords(d.Payable), F(8.5, true), _ink, _m, wy, wordsW) + 3 * _s;
+        if (d.Inclusive) wy += Text(Words.Inclusive, F(7.5), _dim, _m, wy, wordsW);
+        if (d.ReverseCharge) wy += Text(Words.RcmNote, F(7.5, true), _ink, _m, wy, wordsW);
+        if (d.Type is "credit" or "debit" && d.X.Reason.Length > 0) wy += Text($"{Words.Reason}: " + d.X.Reason, F(8), _ink, _m, wy, wordsW);
 
         // Bank details, with a UPI QR beside them when asked for.
         if (bank)
@@ -487,7 +487,7 @@ public sealed class Renderer
                 bankY += Text(bankLine, F(8), _ink, _m, bankY, textW);
             if (qrSize > 0)
             {
-                double qrX = _m + Width - bw - 14 * _s - qrSize;
+                double qrX = _m + wordsW - qrSize;
                 DrawQr(UpiLink(seller.UpiId, seller.Name, d.Payable, d.Number), qrX, wy, qrSize);
                 _g.DrawString(Words.ScanToPay, F(6.5), B(_dim),
                     new XRect(qrX - 20, wy + qrSize + 1, qrSize + 40, 9), XStringFormats.TopCenter);
@@ -496,7 +496,7 @@ public sealed class Renderer
             wy = bankY;
         }
 
-        _y = Math.Max(ry2, wy) + 8 * _s;
+        _y = Math.Max(totalsY, wy) + 8 * _s;
 
         if (gstOn && d.Lines.Any(l => l.Kind == TaxKind.Taxable))
         {

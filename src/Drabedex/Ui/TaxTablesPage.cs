@@ -80,11 +80,11 @@ public sealed class TaxTablesPage : PageBase
                 Kit.T("A rate can be chosen on documents dated within these dates. To end a rate, give it a last day; to bring in a new one, add it with its first day. Documents already finalised are never changed.", 12, Kit.Faint));
             FormDialog.Show(owner, r.Id == 0 ? "Add a tax rate" : "Tax rate", body, "Save", () =>
             {
-                if (Money.Parse(rate.Text) is not { } r0) return "The rate is a number, such as 18.";
+                if (Money.Parse(rate.Text) is not { } percent) return "The rate is a number, such as 18.";
                 if (Ux.Date(from.Text) is not { } d) return "Type the first day as 22-09-2025.";
                 var t = to.Text.Trim().Length == 0 ? null : Ux.Date(to.Text);
                 if (to.Text.Trim().Length > 0 && t is null) return "Type the last day as 31-03-2027, or leave it blank.";
-                Data.SaveRate(new TaxRate(r.Id, r0, d, t, note.Text.Trim()));
+                Data.SaveRate(new TaxRate(r.Id, percent, d, t, note.Text.Trim()));
                 return "";
             }, 620);
         }
