@@ -55,8 +55,8 @@ public sealed class BackupPage : PageBase
         List<FileInfo> found = Backup.List(dir);
         list.SetRows(found.Take(60).Select(f =>
         {
-            (int, int companies, int documents)? inside = Db.Inspect(f.FullName);
-            return ((object)f.FullName, new[] { f.LastWriteTime.ToString("d MMM yyyy, HH:mm"), inside is { } i ? Fmt.Count(i.companies, "business", "businesses") + ", " + Fmt.Count(i.documents, "document", "documents") : "Not readable", $"{f.Length / 1024:N0} KB", f.Name });
+            var inside = Db.Inspect(f.FullName);
+            return ((object)f.FullName, new[] { f.LastWriteTime.ToString("d MMM yyyy, HH:mm"), inside is { } i ? Fmt.Count(i.Businesses, "business", "businesses") + ", " + Fmt.Count(i.Docs, "document", "documents") : "Not readable", $"{f.Length / 1024:N0} KB", f.Name });
         }), null, "No backups in this folder yet.");
         list.MaxHeight = 280;
         var restore = Kit.Ghost("Restore the selected backup");
@@ -132,9 +132,9 @@ public sealed class BackupPage : PageBase
     void Restore(string file)
     {
         var owner = Ux.Owner(this);
-        (int, int companies, int documents)? inside = Db.Inspect(file);
+        var inside = Db.Inspect(file);
         if (inside == null) { Dialog.Inform(owner, "Not a Drabedex backup", "That file is not a Drabedex backup, or it is damaged. Nothing has been changed."); return; }
-        if (!Dialog.Confirm(owner, "Restore this backup?", $"Everything in Drabedex now will be replaced by what is in this backup ({Fmt.Count(inside.Value.companies, "business", "businesses")}, {Fmt.Count(inside.Value.documents, "document", "documents")}). The data as it is now is first saved beside the data file, so this can itself be undone.", "Restore")) return;
+        if (!Dialog.Confirm(owner, "Restore this backup?", $"Everything in Drabedex now will be replaced by what is in this backup ({Fmt.Count(inside.Value.Businesses, "business", "businesses")}, {Fmt.Count(inside.Value.Docs, "document", "documents")}). The data as it is now is first saved beside the data file, so this can itself be undone.", "Restore")) return;
         string? safety = null;
         if (!Ux.Try(owner, () => safety = Backup.Restore(Data, file))) return;
         Dialog.Inform(owner, "Restored", "The backup has been restored. What was there before was kept as:\n" + safety);

@@ -338,10 +338,10 @@ public sealed class DocWindow : Window
             r.Price.Text = Money.Plain(item.Price);
             r.Line.CessPct = item.CessPct;
             r.Line.CessPerUnit = item.CessPerUnit;
-            string it = item.Kind switch { TaxKind.Exempt => "Exempt", TaxKind.Nil => "Nil-rated", TaxKind.NonGst => "Non-GST",
+            string itemRate = item.Kind switch { TaxKind.Exempt => "Exempt", TaxKind.Nil => "Nil-rated", TaxKind.NonGst => "Non-GST",
                 _ => Money.Plain(item.Rate) + "%" };
-            if (!r.Rate.Items.Contains(it)) r.Rate.Items.Insert(0, it);
-            r.Rate.SelectedItem = it;
+            if (!r.Rate.Items.Contains(itemRate)) r.Rate.Items.Insert(0, itemRate);
+            r.Rate.SelectedItem = itemRate;
             _loading = was;
             Changed();
             r.Qty.Focus();
@@ -470,10 +470,10 @@ public sealed class DocWindow : Window
             if (!disc.Ok) bad.Add($"Line {no}: the discount is not a percentage or an amount.");
             l.DiscKind = disc.Kind;
             l.Disc = disc.Amount;
-            string it = r.Rate.SelectedItem as string ?? "0%";
-            l.Kind = it switch { "Exempt" => TaxKind.Exempt, "Nil-rated" => TaxKind.Nil,
+            string rate = r.Rate.SelectedItem as string ?? "0%";
+            l.Kind = rate switch { "Exempt" => TaxKind.Exempt, "Nil-rated" => TaxKind.Nil,
                 "Non-GST" => TaxKind.NonGst, _ => TaxKind.Taxable };
-            l.Rate = l.Kind == TaxKind.Taxable ? Money.Parse(it.TrimEnd('%')) ?? 0 : 0;
+            l.Rate = l.Kind == TaxKind.Taxable ? Money.Parse(rate.TrimEnd('%')) ?? 0 : 0;
             _d.Lines.Add(l);
             shown.Add(r);
         }
