@@ -1028,7 +1028,7 @@ FROM doc WHERE business_id=$b AND type IN ('invoice', 'bos') AND status <> 'draf
                 return (object[])[Day(r, 0), S(r, 1), S(r, 2), S(r, 3), S(r, 4), Place(S(r, 5)), S(r, 4).Length > 0 ? "B2B" : "B2C", N(r, 6) != 0 ? "Inter-state" : "Intra-state", N(r, 7) != 0 ? "Y" : "", f ? M(r, 9) : 0m, f ? M(r, 10) : 0m, f ? M(r, 11) : 0m, f ? M(r, 12) : 0m, f ? M(r, 13) : 0m, f ? M(r, 14) : 0m, f ? M(r, 15) : 0m, f ? "" : "Cancelled"]; },
             Range(business, from, to));
         r.WithTotals("Total");
-        foreach (var g in r.Rows.Where(r => (string)r[16] == "").GroupBy(r => (string)$"{r[6]} {((string)r[7]).ToLowerInvariant()}").OrderBy(g => g.Key))
+        foreach (var g in r.Rows.Where(r => (string)r[16] == "").GroupBy(r => $"{r[6]} {((string)r[7]).ToLowerInvariant()}").OrderBy(g => g.Key))
             r.Notes.Add($"{g.Key}: {Fmt.Count(g.Count(), "document", "documents")}, taxable {Money.Format(g.Sum(r => (decimal)r[9]))}, CGST {Money.Format(g.Sum(r => (decimal)r[10]))}, SGST/UTGST {Money.Format(g.Sum(r => (decimal)r[11]))}, IGST {Money.Format(g.Sum(r => (decimal)r[12]))}, cess {Money.Format(g.Sum(r => (decimal)r[13]))}, value {Money.Format(g.Sum(r => (decimal)r[15]))}");
         r.Notes.Add("Under reverse charge (RCM = Y) the tax shown is payable by the recipient and is not part of the invoice value.");
         return r;
